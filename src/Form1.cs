@@ -214,7 +214,7 @@ namespace DorviNor
             // The results of the registry calls are not checked, and the method returns 0 whatever
             // happens.
             Utilities.RegOpenKeyEx(Utilities.HKLM, "\\SYSTEM\\CurrentControlSet\\Control\\Power\\Timeouts",
-                            0, Utilities.KeyAccess.None, out hKey);
+                            0, Utilities.KeyAccess.None, ref hKey);
             Utilities.RegSetValueEx2(hKey, "BattSuspend", 0, Utilities.KeyType.Dword, ref sec, 4);
             Utilities.RegCloseKey(hKey);
 
@@ -237,7 +237,7 @@ namespace DorviNor
         {
             UIntPtr hKey = UIntPtr.Zero;
             Utilities.RegOpenKeyEx(Utilities.HKLM, "\\SYSTEM\\CurrentControlSet\\Control\\Power\\Timeouts",
-                            0, Utilities.KeyAccess.None, out hKey);
+                            0, Utilities.KeyAccess.None, ref hKey);
             Utilities.RegSetValueEx2(hKey, "ACSuspend", 0, Utilities.KeyType.Dword, ref sec, 4);
             Utilities.RegCloseKey(hKey);
 
