@@ -39,10 +39,10 @@ namespace DorviNor
 		#region Static variables
 		public static int Width; 
 		public static int Height;
-		public static UIntPtr HKCR;
-		public static UIntPtr HKCU;
-		public static UIntPtr HKLM;
-		public static UIntPtr HKU;
+		public static UIntPtr HKCR = new UIntPtr(0x80000000);
+		public static UIntPtr HKCU = new UIntPtr(0x80000001);
+		public static UIntPtr HKLM = new UIntPtr(0x80000002);
+		public static UIntPtr HKU = new UIntPtr(0x80000003);
 		#endregion
 
 		#region Structures
@@ -231,6 +231,7 @@ namespace DorviNor
 		/// Fields are in the order the native CreateProcess fills its process-information block:
 		/// process handle, thread handle, process id, thread id.
 		/// </summary>
+		[StructLayout(LayoutKind.Sequential)]
 		public class ProcessInfo
 		{
 			public IntPtr hProcess;

@@ -75,6 +75,8 @@ namespace DorviNor
             // The negative offsets push the tab strip out of view above and left of the form.
             this.tabControl1.Location = new Point(-5, -26);
             this.tabControl1.Controls.Add(this.backlightTabPage);
+            this.tabControl1.Controls.Add(this.powerMgntTabPage);
+            this.tabControl1.Controls.Add(this.calibrationTabPage);
 
             // read currently set brightness value
             int rtn = 0;
@@ -89,6 +91,7 @@ namespace DorviNor
 
             this.fse = new FSEngine();
             fse.InitFullScreen();
+            Utilities.SystemParametersInfo(Utilities.SPI_GETWORKAREA, 0, ref fse.rtDesktop, 0);
             fse.DoFullScreen( true );
         }
 
@@ -113,6 +116,8 @@ namespace DorviNor
                                                  "NorsaNex.power_tabpage_next_button_up.png");
             this.button6 = new CustomImageButton(237, 200, 58, 24, "NorsaNex.backlight_tabpage_next_button_down.png",
                                                  "NorsaNex.backlight_tabpage_next_button_up.png");
+            this.tabBtn_Calibration = new CustomImageButton(183, 100, 114, 50, "NorsaNex.calibration_tabpage_calibrate_button_down.png",
+                                                            "NorsaNex.calibration_tabpage_calibrate_button_up.png");
 
             // end of tab button
 
@@ -130,6 +135,7 @@ namespace DorviNor
             this.tabControl1.Size = new Size(490, 303);
             // backLightTabPage
             this.backlightTabPage.Controls.Add(this.button1);
+            this.backlightTabPage.Controls.Add(this.button6);
             this.backlightTabPage.Controls.Add(this.tabBL);
             this.backlightTabPage.Controls.Add(this.tabButton_down);
             this.backlightTabPage.Controls.Add(this.tabButton_up);
@@ -178,10 +184,13 @@ namespace DorviNor
             this.comboBox1.SelectedIndexChanged += new EventHandler(this.comboBox1_SelectedIndexChanged);
             this.button2.Click += new EventHandler(this.button2_Click);
             // calibrateTabPage
+            this.calibrationTabPage.Controls.Add(this.button3);
+            this.calibrationTabPage.Controls.Add(this.tabBtn_Calibration);
             this.calibrationTabPage.Location = new Point(4, 22);
             this.calibrationTabPage.Size = new Size(312, 239);
             this.calibrationTabPage.Text = "Calibration";
             this.button3.Click += new EventHandler(this.button3_Click);
+            this.tabBtn_Calibration.Click += new EventHandler(this.tabBtn_Calibration_Click);
 
             // 
             // Form1
@@ -279,6 +288,7 @@ namespace DorviNor
         private ComboBox comboBox2;
         private CustomImageButton button4;
         private CustomImageButton button6;
+        private CustomImageButton tabBtn_Calibration;
         public FSEngine fse;
         private System.ComponentModel.Container components;
         private System.Windows.Forms.TabControl tabControl1;
@@ -441,6 +451,7 @@ namespace DorviNor
 
         private void Form1_Closed(object sender, EventArgs e)
         {
+            fse.DoFullScreen(false);
         }
     }
 
@@ -490,6 +501,7 @@ namespace DorviNor
         }
     }
 
+    [StructLayout(LayoutKind.Sequential)]
     public class SHELLEXECUTEEX
     {
         public uint cbSize;

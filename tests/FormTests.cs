@@ -33,7 +33,7 @@ namespace DorviNor.Tests
                 Assert.Equal("3", Field<Label>(form, "tabBL").Text.Trim());
                 RECT area = new RECT();
                 Utilities.SystemParametersInfo(Utilities.SPI_GETWORKAREA, 0, ref area, 0);
-                Assert.Equal(new[] { 0, 0, 480, 272 }, new[] { area.Left, area.Top, area.Right, area.Bottom });
+                Assert.Equal(new RECT { Right = 480, Bottom = 272 }, area);
             }
             Assert.False(Form1.IsInstanceRunning());
             Assert.True(Form1.IsInstanceRunning());
@@ -54,6 +54,75 @@ namespace DorviNor.Tests
                 Assert.Equal("1", Field<Label>(form, "tabBL").Text.Trim());
                 Assert.Equal(1u, Device.Backlight(9));
             }
+        }
+
+        [Fact]
+        public void NextAndBackWalkThroughThePages()
+        {
+            using (Form1 form = new Form1())
+            {
+                TabControl pages = Field<TabControl>(form, "tabControl1");
+                Click(form, "button6");
+                Assert.Equal("Suspend", pages.SelectedTab.Text);
+                Click(form, "button4");
+                Assert.Equal("Calibration", pages.SelectedTab.Text);
+                Click(form, "button3");
+                Assert.Equal("Suspend", pages.SelectedTab.Text);
+                Click(form, "button2");
+                Assert.Equal("Backlight", pages.SelectedTab.Text);
+            }
+        }
+
+        static uint Timeout(string name)
+        {
+            UIntPtr key = UIntPtr.Zero;
+            Utilities.KeyType type = Utilities.KeyType.None;
+            byte[] data = new byte[4];
+            uint size = 4;
+            Assert.Equal(0, Utilities.RegOpenKeyEx(Utilities.HKLM, "System\\CurrentControlSet\\Control\\Power\\Timeouts", 0, Utilities.KeyAccess.None, ref key));
+            Assert.Equal(0, Utilities.RegQueryValueEx(key, name, IntPtr.Zero, ref type, data, ref size));
+            Utilities.RegCloseKey(key);
+            Assert.Equal(Utilities.KeyType.Dword, type);
+            return BitConverter.ToUInt32(data, 0);
+        }
+
+        [Fact]
+        public void SuspendListsWriteTheTimeoutsAndTellThePowerManager()
+        {
+            IntPtr reload = Utilities.CreateEvent(IntPtr.Zero, false, false, "PowerManager/ReloadActivityTimeouts");
+            using (Form1 form = new Form1())
+            {
+                Field<ComboBox>(form, "comboBox1").SelectedIndex = 5;
+                Assert.Equal(600u, Timeout("BattSuspend"));
+                Assert.Equal(0, Utilities.WaitForSingleObject(reload, 0));
+                Field<ComboBox>(form, "comboBox2").SelectedIndex = 7;
+                Assert.Equal((uint)int.MaxValue, Timeout("ACSuspend"));
+                Assert.Equal(0, Utilities.WaitForSingleObject(reload, 0));
+            }
+        }
+
+        [Fact]
+        public void CalibrationPageStartsTheTouchCalibration()
+        {
+            using (Form1 form = new Form1())
+            {
+                Click(form, "button6");
+                Click(form, "button4");
+                Assert.Contains("TouchCalibrate", Device.Output(() => Click(form, "tabBtn_Calibration")));
+            }
+        }
+
+        [Fact]
+        public void ExitGivesTheTaskbarAndTheWorkAreaBack()
+        {
+            RECT before = new RECT { Right = 480, Bottom = 246 }, after = new RECT();
+            Utilities.SystemParametersInfo(Utilities.SPI_SETWORKAREA, 0, ref before, 0);
+            Form1 form = new Form1();
+            form.Show();
+            Assert.Contains("taskbar shown", Device.Output(() => Click(form, "button1")));
+            Assert.True(form.IsDisposed);
+            Utilities.SystemParametersInfo(Utilities.SPI_GETWORKAREA, 0, ref after, 0);
+            Assert.Equal(before, after);
         }
     }
 }
