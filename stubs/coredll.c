@@ -80,17 +80,17 @@ static intptr_t new_handle(int kind, int fd, int index)
 	return 0;
 }
 
-static int handle_of(intptr_t h, int kind)
-{
-	if (h > 0 && h <= MAX_HANDLES && handles[h - 1].kind == kind)
-		return (int)h - 1;
-	last_error = ERROR_INVALID_HANDLE;
-	return -1;
-}
-
 static int kind_of(intptr_t h)
 {
 	return h > 0 && h <= MAX_HANDLES ? handles[h - 1].kind : H_FREE;
+}
+
+static int handle_of(intptr_t h, int kind)
+{
+	if (kind_of(h) == kind)
+		return (int)h - 1;
+	last_error = ERROR_INVALID_HANDLE;
+	return -1;
 }
 
 int GetLastError(void)
@@ -222,13 +222,18 @@ static struct key *add_key(unsigned root, const char *path)
 	return key;
 }
 
+static int is_root(uintptr_t hkey)
+{
+	return hkey >= 0x80000000u && hkey <= 0x80000003u;
+}
+
 /* Gives the root and the full path of sub under the key handle hkey; 0 when hkey is no key. */
 static int key_path(uintptr_t hkey, const char *sub, unsigned *root, char *path, size_t size)
 {
 	const char *parent = "";
 	int h;
 	start();
-	if (hkey >= 0x80000000u && hkey <= 0x80000003u)
+	if (is_root(hkey))
 		*root = (unsigned)(hkey - 0x80000000u);
 	else if ((h = handle_of((intptr_t)hkey, H_KEY)) >= 0) {
 		*root = keys[handles[h].index].root;
@@ -385,7 +390,7 @@ int RegSetValueEx(uintptr_t hkey, const char *name, unsigned reserved, unsigned 
 int RegCloseKey(uintptr_t hkey)
 {
 	int h;
-	if (hkey >= 0x80000000u && hkey <= 0x80000003u)
+	if (is_root(hkey))
 		return 0;
 	if ((h = handle_of((intptr_t)hkey, H_KEY)) < 0)
 		return ERROR_INVALID_HANDLE;
@@ -464,7 +469,7 @@ int WaitForSingleObject(intptr_t handle, int milliseconds)
 
 int CloseHandle(intptr_t handle)
 {
-	if (handle <= 0 || handle > MAX_HANDLES || handles[handle - 1].kind == H_FREE) {
+	if (kind_of(handle) == H_FREE) {
 		last_error = ERROR_INVALID_HANDLE;
 		return 0;
 	}
