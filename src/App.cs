@@ -258,7 +258,7 @@ namespace DorviNor
 			);
 		#endregion
 		#region Mutex
-		[DllImport("coredll.dll", EntryPoint="CreateMutexW")]
+		[DllImport("coredll.dll", EntryPoint="CreateMutexW", SetLastError=true)]
 		public extern static int CreateMutex(IntPtr lpMutexAttributes, bool InitialOwner, string MutexName);
 		#endregion
 		[DllImport("coredll", EntryPoint = "GetCapture")]
@@ -440,8 +440,8 @@ namespace DorviNor
 				{
 					return lResult;
 				}
-				// convert data into string
-				stringResult = Encoding.Unicode.GetString(rgb_String_Data,0,rgb_String_Data.Length);
+				// convert data into string, without the terminator that a string value is stored with
+				stringResult = Encoding.Unicode.GetString(rgb_String_Data,0,rgb_String_Data.Length).TrimEnd('\0');
 				return ERROR_SUCCESS;
 			}
 			finally
@@ -563,11 +563,11 @@ namespace DorviNor
 			sei.lpFile = path_buf;
 
 			// do the API call
-			ShellExecuteEx(sei);
+			bool launched = ShellExecuteEx(sei) != 0;
 			// clean up our buffers
 			LocalFree(path_buf);
 
-			return true;
+			return launched;
 		}
 		public static bool SetEvent(IntPtr hEvent)
 		{
@@ -584,21 +584,24 @@ namespace DorviNor
 		}
 		public static bool CreateProcess(string ExeName,string CmdLine, ProcessInfo pi)
 		{
-			// When pi is null, a local ProcessInfo is used and the caller has no way to reach its
-			// handles.
+			// When pi is null, a local ProcessInfo is used and its handles are closed here.
+			bool local = pi==null;
 			if (pi==null) pi = new ProcessInfo();
-			CreateProcess(ExeName,CmdLine,IntPtr.Zero,IntPtr.Zero,0,0,IntPtr.Zero,IntPtr.Zero,null,pi);
-			// Always returns true. The result of the native CreateProcess is not checked.
-			return true;
+			bool started = CreateProcess(ExeName,CmdLine,IntPtr.Zero,IntPtr.Zero,0,0,IntPtr.Zero,IntPtr.Zero,null,pi) != 0;
+			if (started && local) { CloseHandle(pi.hProcess); CloseHandle(pi.hThread); }
+			return started;
 		}
 
 		public static bool CreateProcessWait(string ExeName,string CmdLine, ProcessInfo pi)
 		{
 			int INFINITE = -1;
+			bool local = pi==null;
 			if (pi==null) pi = new ProcessInfo();
-			CreateProcess(ExeName,CmdLine,IntPtr.Zero,IntPtr.Zero,0,0,IntPtr.Zero,IntPtr.Zero,null,pi);
+			if (CreateProcess(ExeName,CmdLine,IntPtr.Zero,IntPtr.Zero,0,0,IntPtr.Zero,IntPtr.Zero,null,pi) == 0)
+				return false;
 			// Wait for the process to finish
 			WaitForSingleObject(pi.hProcess,INFINITE);
+			if (local) { CloseHandle(pi.hProcess); CloseHandle(pi.hThread); }
 			return true;
 		}
 		public static uint CTL_CODE(uint DeviceType, uint Function, uint Method, uint Access )
@@ -630,7 +633,7 @@ namespace DorviNor
 			{
 				// CreateMutex still returns a handle when the named mutex already exists. Only the
 				// last-error value of 183 tells a second instance apart from the first.
-				if (Utilities.GetLastError()==ERROR_ALREADY_EXISTS)
+				if (Marshal.GetLastWin32Error()==ERROR_ALREADY_EXISTS)
 				{
 					return true;
 				} 
@@ -772,9 +775,9 @@ namespace DorviNor
         {
             IntPtr hProcess = OpenProcess(PROCESS_TERMINATE, false, (int) processId);
 
-            // Only a handle equal to -1 is skipped. Any other value is terminated with exit code 0
-            // and then closed.
-            if(hProcess != (IntPtr)INVALID_HANDLE_VALUE)
+            // A handle of 0 (OpenProcess failed) or -1 is skipped. Any other value is terminated
+            // with exit code 0 and then closed.
+            if(hProcess != IntPtr.Zero && hProcess != (IntPtr)INVALID_HANDLE_VALUE)
             {
                 TerminateProcess(hProcess, 0);
                 CloseHandle(hProcess);
@@ -818,6 +821,7 @@ namespace DorviNor
                 }
                 catch(Exception ex)
                 {
+                    CloseToolhelp32Snapshot(hSnapshot);
                     // Only the message of the inner exception is carried into the new one.
                     throw new Exception("Exception: " + ex.Message);
                 }
@@ -888,7 +892,7 @@ namespace DorviNor
                 // layout gives this slot a 4-byte width, between offsets 28 and 32.
                 pcPriClassBase      = GetUInt(aData, PriClassBaseOffset);
                 dwFlags             = GetUInt(aData, dwFlagsOffset);
-                szExeFile           = GetString(aData, ExeFileOffset, MAX_PATH);
+                szExeFile           = GetString(aData, ExeFileOffset, MAX_PATH * 2);
                 th32MemoryBase      = GetUInt(aData, MemoryBaseOffset);
                 th32AccessKey       = GetUInt(aData, AccessKeyOffset);
             }

@@ -121,9 +121,10 @@ namespace DorviNor
 
             if (this.Text != "")
             {
-                gr.DrawString(this.Text, this.Font,
-                              new SolidBrush(this.TextColor),
-                              this.text_xstart, this.text_ystart);
+                using (SolidBrush brush = new SolidBrush(this.TextColor))
+                    gr.DrawString(this.Text, this.Font,
+                                  brush,
+                                  this.text_xstart, this.text_ystart);
             }
         }
 
@@ -151,6 +152,7 @@ namespace DorviNor
                 g.Dispose();
             }
             catch { }
+            base.OnMouseDown(e);
         }
 
         //マウスが上げられた時の処理
@@ -164,6 +166,7 @@ namespace DorviNor
                 g.Dispose();
             }
             catch { }
+            base.OnMouseUp(e);
         }
 
         protected override void OnClick(System.EventArgs e)

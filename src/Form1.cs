@@ -28,7 +28,7 @@ namespace DorviNor
                                                    ref int lpBytesReturned);
         [DllImport("coredll.dll", SetLastError = true)]
         static extern bool TouchCalibrate();
-        [DllImport("coredll.dll", EntryPoint = "CreateMutexW")]
+        [DllImport("coredll.dll", EntryPoint = "CreateMutexW", SetLastError = true)]
         private static extern int CreateMutex(IntPtr lpMutexAttributes, bool InitialOwner, string MutexName);
         
         // Find out if there is another instance running
@@ -45,7 +45,7 @@ namespace DorviNor
             // program still starts.
             if (i != 0)
             {
-                if (Utilities.GetLastError() == ERROR_ALREADY_EXISTS)
+                if (Marshal.GetLastWin32Error() == ERROR_ALREADY_EXISTS)
                 {
                     // There is another instance running
                     return true;
@@ -231,6 +231,7 @@ namespace DorviNor
             // timeout is in place when the signal is handled.
             IntPtr eventHandle = Utilities.CreateEvent( IntPtr.Zero, false, false, "PowerManager/ReloadActivityTimeouts" );
             Utilities.SetEvent( eventHandle );
+            Utilities.CloseHandle( eventHandle );
 
             return 0;
         }
@@ -252,6 +253,7 @@ namespace DorviNor
 
             IntPtr eventHandle = Utilities.CreateEvent(IntPtr.Zero, false, false, "PowerManager/ReloadActivityTimeouts");
             Utilities.SetEvent(eventHandle);
+            Utilities.CloseHandle(eventHandle);
 
             return 0;
         }

@@ -98,7 +98,8 @@ int GetLastError(void)
 	return last_error;
 }
 
-/* A named mutex is a lock file in the temp folder, held with flock while its first holder lives. */
+/* A named mutex is a lock file in the temp folder, held with flock while its first holder lives.
+ * Its last error goes to errno as well, which Mono hands to Marshal.GetLastWin32Error. */
 int CreateMutexW(void *attributes, int owner, const char *name)
 {
 	char path[512];
@@ -112,11 +113,11 @@ int CreateMutexW(void *attributes, int owner, const char *name)
 		return 0;
 	if (flock(fd, LOCK_EX | LOCK_NB) != 0) {
 		close(fd);
-		last_error = ERROR_ALREADY_EXISTS;
+		errno = last_error = ERROR_ALREADY_EXISTS;
 		return (int)new_handle(H_MUTEX, -1, 0);
 	}
 	say("CreateMutex %s: held by this process", name ? name : "");
-	last_error = 0;
+	errno = last_error = 0;
 	return (int)new_handle(H_MUTEX, fd, 0);
 }
 

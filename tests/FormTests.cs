@@ -14,12 +14,18 @@ namespace DorviNor.Tests
             return (T)typeof(Form1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
         }
 
-        // Clicks a button as a finger would: only one that stands on the page on screen.
-        static void Click(Form1 form, string button)
+        // Touches a button as a finger would (on is OnClick, OnMouseDown or OnMouseUp): only one that
+        // stands on the page on screen.
+        static void Touch(Form1 form, string button, string on, EventArgs args)
         {
             Control control = Field<Control>(form, button);
             Assert.Same(Field<TabControl>(form, "tabControl1").SelectedTab, control.Parent);
-            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { EventArgs.Empty });
+            typeof(Control).GetMethod(on, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { args });
+        }
+
+        static void Click(Form1 form, string button)
+        {
+            Touch(form, button, "OnClick", EventArgs.Empty);
         }
 
         [Fact]
@@ -53,6 +59,13 @@ namespace DorviNor.Tests
                     Click(form, "tabButton_down");
                 Assert.Equal("1", Field<Label>(form, "tabBL").Text.Trim());
                 Assert.Equal(1u, Device.Backlight(9));
+                string seen = "";
+                MouseEventArgs finger = new MouseEventArgs(MouseButtons.Left, 1, 24, 25, 0);
+                Field<Control>(form, "tabButton_up").MouseDown += (sender, e) => seen += "down ";
+                Field<Control>(form, "tabButton_up").MouseUp += (sender, e) => seen += "up";
+                Touch(form, "tabButton_up", "OnMouseDown", finger);
+                Touch(form, "tabButton_up", "OnMouseUp", finger);
+                Assert.Equal("down up", seen);
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -19,6 +20,13 @@ namespace DorviNor.Tests
             Assert.Equal(0, Utilities.CreateKey(key));
             Assert.Equal(0, Utilities.CreateValueString(key, "Name", "backlight"));
             Assert.Equal(0, Utilities.CreateValueDWORD(key, "Level", 7));
+            UIntPtr handle = UIntPtr.Zero;
+            byte[] terminated = Encoding.Unicode.GetBytes("suspend\0");
+            Utilities.RegOpenKeyEx(Utilities.HKCU, key, 0, Utilities.KeyAccess.None, ref handle);
+            Utilities.RegSetValueEx(handle, "Stored", 0, Utilities.KeyType.String, terminated, (uint)terminated.Length);
+            Utilities.RegCloseKey(handle);
+            Assert.Equal(0, Utilities.GetStringValue(key, "Stored", ref text));
+            Assert.Equal("suspend", text);
             Assert.Equal(0, Utilities.GetStringValue(key, "Name", ref text));
             Assert.Equal("backlight", text);
             Assert.Equal(0, Utilities.GetDWORDValue(key, "Level", ref number));
