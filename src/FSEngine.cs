@@ -45,23 +45,23 @@ namespace DorviNor
             {
                 if (mode)
                 {
-                    Utilities.SystemParametersInfo(47, 0, ref rtNewDesktop, 2);
+                    Utilities.SystemParametersInfo(Utilities.SPI_SETWORKAREA, 0, ref rtNewDesktop, Utilities.SPIF_SENDCHANGE);
                     if (hWndTaskBar.ToInt64() != 0)
                     {
-                        Utilities.ShowWindow(hWndTaskBar, 0);
+                        Utilities.ShowWindow(hWndTaskBar, Utilities.SW_HIDE);
                     }
                 }
                 else
                 {
                     // rtDesktop is public and not set here, so the caller supplies the area to
                     // restore.
-                    Utilities.SystemParametersInfo(47, 0, ref rtDesktop, 2);
+                    Utilities.SystemParametersInfo(Utilities.SPI_SETWORKAREA, 0, ref rtDesktop, Utilities.SPIF_SENDCHANGE);
                     if (hWndTaskBar.ToInt64() != 0)
                     {
                         // MoveWindow takes width and height, so both are derived from the saved
                         // rectangle's edges.
                         Utilities.MoveWindow(hWndTaskBar, rtTaskBar.Left, rtTaskBar.Top, rtTaskBar.Right - rtTaskBar.Left, rtTaskBar.Bottom - rtTaskBar.Top, 0);
-                        Utilities.ShowWindow(hWndTaskBar, 5);
+                        Utilities.ShowWindow(hWndTaskBar, Utilities.SW_SHOW);
                     }
                 }
             }
