@@ -548,12 +548,10 @@ namespace DorviNor
 
 		public static bool LaunchAppPath(string path)
 		{
-			string app_path = path;
-
 			// convert path string to unicode byte array
-			int cb_path = app_path.Length*2 + 2;
+			int cb_path = path.Length*2 + 2;
 			IntPtr path_buf = LocalAlloc(64, cb_path);
-			Marshal.Copy(Encoding.Unicode.GetBytes(app_path), 0, 
+			Marshal.Copy(Encoding.Unicode.GetBytes(path), 0, 
 				path_buf, cb_path - 2);
 
 			// build our SHELLEXECUTEINFO structure
@@ -921,9 +919,7 @@ namespace DorviNor
 
             private static string GetString(byte[] aData, int Offset, int Length)
             {
-                string val = Encoding.Unicode.GetString(aData, Offset, Length);
-
-                return val;
+                return Encoding.Unicode.GetString(aData, Offset, Length);
             }
 
             private static void SetString(byte[] aData, int Offset, string Value)

@@ -307,11 +307,8 @@ namespace DorviNor
 
         private void tabButton_up_Click(object sender, System.EventArgs e)
         {
-            byte[] brr;
-            int rtn;
-            byte[] tmp = new byte[0];
-            brr = tmp;
-            rtn = 0;
+            byte[] brr = new byte[0];
+            int rtn = 0;
 
             // Up stops at 8 and down stops at 1, so the level stays within 1..8. A level read at
             // startup that is above 8 can only be lowered. The label is refreshed even when
@@ -328,11 +325,8 @@ namespace DorviNor
 
         private void tabButton_down_Click(object sender, System.EventArgs e)
         {
-            byte[] brr;
-            int rtn;
-            byte[] tmp = new byte[0];
-            brr = tmp;
-            rtn = 0;
+            byte[] brr = new byte[0];
+            int rtn = 0;
 
             if (this.brightness > 1)
             {
