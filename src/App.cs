@@ -373,13 +373,13 @@ namespace DorviNor
 				}
 
 				// BitConverter yields 4 bytes in the machine's byte order.
-				byte[]  rgb_String_Data = BitConverter.GetBytes(dwordData);
+				byte[]  rgb_DWORD_Data = BitConverter.GetBytes(dwordData);
 				return RegSetValueEx(hkResult, 
 					valueName,
 					0,  
 					Utilities.KeyType.Dword,
-					rgb_String_Data,
-					(uint)rgb_String_Data.Length);
+					rgb_DWORD_Data,
+					(uint)rgb_DWORD_Data.Length);
 			}
 			finally
 			{

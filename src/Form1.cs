@@ -40,10 +40,10 @@ namespace DorviNor
             string sName = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
 
             // One way to find another running process
-            int i = CreateMutex(IntPtr.Zero, true, sName);
+            int hMutex = CreateMutex(IntPtr.Zero, true, sName);
             // A zero handle means the call failed. That case counts as no other copy, so the
             // program still starts.
-            if (i != 0)
+            if (hMutex != 0)
             {
                 if (Marshal.GetLastWin32Error() == ERROR_ALREADY_EXISTS)
                 {
